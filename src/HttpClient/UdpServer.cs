@@ -169,6 +169,7 @@ namespace HttpClient
 
         private void outPutMsg(String msg, Int32 type= (Int32)LOG_LEVEL.ERROR)
         {
+            Console.Write(msg);
         }
     }
 }

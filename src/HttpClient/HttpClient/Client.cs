@@ -124,6 +124,7 @@ namespace HttpClient
             if (null != fileUp)
                 fileUp.closeFileUp();
             isOpen = false;
+            taskStatus = EnumSignal.HttpTaskStatus.Finish;
         }
 
         private void receiveCkientMsg()
@@ -376,7 +377,10 @@ namespace HttpClient
             {
                 msg = DateTime.Now.ToString() +":"+ msg;
                 outPutMsgList.Add(msg);
+                Console.WriteLine(msg);
             }
+            else
+                Console.Write(msg);
         }
     }
 }

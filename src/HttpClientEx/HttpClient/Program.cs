@@ -6,6 +6,7 @@ namespace HttpClient
     {
         static void Main(string[] args)
         {
+            BaseLib.Log.SetConfig();
             bool isClose = false;
             string ipaddress = "192.168.1.102";
             string port ="59980";
