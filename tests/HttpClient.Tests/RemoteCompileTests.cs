@@ -75,6 +75,28 @@ namespace HttpClient.Tests
             return ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
         }
 
+        /// <summary>
+        /// 测试自己的 HTTP 服务器：答 200，只发出一部分内容便断开
+        /// </summary>
+        private static string brokenHttpServer()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    NetworkStream stream = client.GetStream();
+                    stream.Read(new byte[4096], 0, 4096);
+                    byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nfileMd5: 0\r\nContent-Length: 200000\r\n\r\n");
+                    stream.Write(head, 0, head.Length);
+                    stream.Write(new byte[100001], 0, 100001);
+                }
+                listener.Stop();
+            });
+            return ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+        }
+
         [Fact]
         public void DownloadLandsTheCompiledFile()
         {
@@ -122,6 +144,10 @@ namespace HttpClient.Tests
 
             string localFilePath = Path.Combine(folder, "failed.bin");
             Assert.True(runs(playServer(false, waitUpFile, new Dictionary<string, string> { { "DownOk", "" } }), "APPROM_1.bin", localFilePath));
+            Assert.False(File.Exists(localFilePath));
+
+            var waitBrokenHttp = new Dictionary<string, string> { { "WaitUpFile", "" }, { "Port", brokenHttpServer() } };
+            Assert.True(runs(playServer(false, waitBrokenHttp, new Dictionary<string, string> { { "DownOk", "" } }), "APPROM_1.bin", localFilePath));
             Assert.False(File.Exists(localFilePath));
         }
 

@@ -171,6 +171,8 @@ namespace HttpClient.FileUpOrDown
             {
                 BaseLib.Log.LOGI("文件下载超时");
                 InternetUtile.closeTimer();
+                if (null != response && File.Exists(options.localFilePath))
+                    File.Delete(options.localFilePath);
                 return false;
             }
             finally
