@@ -31,7 +31,7 @@ namespace HttpClient
                 result = true;
                 Dictionary<String, String> dic = new Dictionary<string, string>();
                 dic.Add(EnumSignal.TcpSignal.DownFile.ToString(), downloadfile);
-                client.SendCkientMsg(StringUtile.splicing(dic, null, StringUtile.MSG));
+                client.SendClientMsg(StringUtile.splicing(dic, null, StringUtile.MSG));
             }
             return result;
         }

@@ -67,7 +67,7 @@ namespace HttpClient
             try
             {
                 taskStatus = EnumSignal.HttpTaskStatus.Doing;
-                receiveMsgTask = new Task(this.receiveCkientMsg);
+                receiveMsgTask = new Task(this.receiveClientMsg);
                 receiveMsgTask.Start();
                 disposeMsgTask = new Task(this.disposeMsg);
                 disposeMsgTask.Start();
@@ -127,7 +127,7 @@ namespace HttpClient
             taskStatus = EnumSignal.HttpTaskStatus.Finish;
         }
 
-        private void receiveCkientMsg()
+        private void receiveClientMsg()
         {
             while (isOpen)
             {
@@ -156,7 +156,7 @@ namespace HttpClient
 
         }
 
-        public bool SendCkientMsg(byte[] msg)
+        public bool SendClientMsg(byte[] msg)
         {
             try
             {
@@ -302,7 +302,7 @@ namespace HttpClient
                     {
                         Dictionary<string, string> d = new Dictionary<string, string>();
                         d.Add(EnumSignal.TcpSignal.HeartBeat.ToString(), "");
-                        SendCkientMsg(StringUtile.splicing(d, null, StringUtile.MSG));
+                        SendClientMsg(StringUtile.splicing(d, null, StringUtile.MSG));
                         isReceiveHeartbeat = false;
                     }
                     else
