@@ -122,10 +122,10 @@ namespace HttpClient
                     }
 
                     //根据长度进行拆分消息
-                    var msgTyes = StringUtile.partitionMsg(buf);
+                    var msgList = StringUtile.partitionMsg(buf);
 
                     //组装HTTPMessage类 派发进行处理
-                    foreach (var msg in msgTyes)
+                    foreach (var msg in msgList)
                     {
                         var httpData = StringUtile.getData(msg);
                         var httpMag = StringUtile.getMag(httpData);

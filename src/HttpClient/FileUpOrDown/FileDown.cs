@@ -82,8 +82,8 @@ namespace HttpClient.FileUpOrDown
 
         public async Task<bool> Download(DownloadOptions options)
         {
-            byte[] ddd = System.Text.Encoding.Default.GetBytes("0");
-            int datalen = ddd.Length;
+            byte[] dataBytes = System.Text.Encoding.Default.GetBytes("0");
+            int datalen = dataBytes.Length;
             COPYDATASTRUCT cds;
             cds.dwData = (IntPtr)(123456);
             cds.lpData = "0";

@@ -213,11 +213,11 @@ namespace HttpClient
                         string s = StringUtile.getData(bArr);
                         Dictionary<string, string> heads = StringUtile.getHeads(s);
                         string m = StringUtile.getMag(s);
-                        foreach (KeyValuePair<string, string> pari in heads)
+                        foreach (KeyValuePair<string, string> pair in heads)
                         {
                             if (!isOpen)
                                 return;
-                            if (pari.Key.Equals(EnumSignal.TcpSignal.UpOk.ToString()))
+                            if (pair.Key.Equals(EnumSignal.TcpSignal.UpOk.ToString()))
                             {
                                 outPutMsg("编译中....", 1);
                                 outPutMsg("开始上传文件！", 1);
@@ -236,7 +236,7 @@ namespace HttpClient
                                 }
                                 Log.LOGI("文件上传总时间:" + (System.DateTime.Now - time).TotalMilliseconds);
                             }
-                            else if (pari.Key.Equals(EnumSignal.TcpSignal.DownOk.ToString()))
+                            else if (pair.Key.Equals(EnumSignal.TcpSignal.DownOk.ToString()))
                             {
                                 isReceiveHeartbeat = false;
                                 if (null != timer)
@@ -261,18 +261,18 @@ namespace HttpClient
                                 }
                                 Log.LOGI("文件下载总时间:" + (System.DateTime.Now - time1).TotalMilliseconds);
                             }
-                            else if (pari.Key.Equals(EnumSignal.TcpSignal.CompileOk.ToString()))
+                            else if (pair.Key.Equals(EnumSignal.TcpSignal.CompileOk.ToString()))
                             {
                                 outPutMsg("文件开始编译！", 1);
                                 isReceiveHeartbeat = true;
                                 startHeartbeat = true;
                             }
-                            else if (pari.Key.Equals(EnumSignal.TcpSignal.WaitUpFile.ToString()))
+                            else if (pair.Key.Equals(EnumSignal.TcpSignal.WaitUpFile.ToString()))
                             {
                                 httpPort = heads[EnumSignal.TcpSignal.Port.ToString()];
                                 outPutMsg("等待中....", 1);
                             }
-                            else if (pari.Key.Equals(EnumSignal.TcpSignal.HeartBeat.ToString()))
+                            else if (pair.Key.Equals(EnumSignal.TcpSignal.HeartBeat.ToString()))
                             {
                                 isReceiveHeartbeat = true;
                             }

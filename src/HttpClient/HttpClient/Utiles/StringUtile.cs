@@ -21,9 +21,9 @@ namespace HttpClient.Utiles
         {
             StringBuilder sb = new StringBuilder();
             sb.Append(type).Append(CRLF);
-            foreach (KeyValuePair<string, string> pari in heads)
+            foreach (KeyValuePair<string, string> pair in heads)
             {
-                sb.Append(pari.Key).Append(":").Append(pari.Value).Append(CRLF);
+                sb.Append(pair.Key).Append(":").Append(pair.Value).Append(CRLF);
             }
             sb.Append(CRLF).Append(msg);
             byte[] data = Encoding.UTF8.GetBytes(sb.ToString());
