@@ -73,8 +73,6 @@ namespace HttpClient.FileUpOrDown
 
                 byte[] byKey = Encoding.ASCII.GetBytes("KEY_PLACEHOLDER_");
                 byte[] byIV = Encoding.ASCII.GetBytes("IV_PLACEHOLDER__");
-                //得到目录下文件的名称(包括扩展名)
-                var fileName = new FileInfo(options.filePath).Name;
 
                 string upFileMd5 = Md5Utile.GetMD5HashFromFile(options.filePath+ ".zip");
                 request.Headers.Add("fileMd5", upFileMd5);

@@ -182,7 +182,6 @@ namespace HttpClient
                 if (MsgQueue.Count > 0)
                 {
                     byte[] bytes = null;
-                    byte[] tempbytes = null;
                     while (true)
                     {
                         if ((null == bytes) && (!MsgQueue.TryDequeue(out bytes)))
